@@ -71,6 +71,13 @@ namespace BellaRa.Tests
             Ui.Invoke(new Action(() => WebView.CoreWebView2.FromPage(line)));
         }
 
+        public Form WaitForDialog()
+        {
+            Form dialog = null;
+            WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form)) != null, "no file dialog showed");
+            return dialog;
+        }
+
         public void WaitFor(Func<bool> condition, string what)
         {
             var deadline = DateTime.UtcNow.AddSeconds(20);
@@ -90,11 +97,6 @@ namespace BellaRa.Tests
 
     public class MainFormTests
     {
-        private static string SessionFile
-        {
-            get { return Path.Combine(Path.GetTempPath(), "oblero_global_18631.session"); }
-        }
-
         [Fact]
         public void OpensTheWorkbenchWithThePage()
         {
@@ -114,7 +116,7 @@ namespace BellaRa.Tests
                 shell.WaitFor(() => shell.Closed, "quit did not close the window");
                 using (var client = new WebClient())
                     Assert.Throws<WebException>(() => client.DownloadString("http://127.0.0.1:18631/api/health"));
-                Assert.False(File.Exists(SessionFile));
+                Assert.False(File.Exists(NodeServerManagerTests.SessionFile(18631)));
             }
         }
 
@@ -124,14 +126,28 @@ namespace BellaRa.Tests
             using (var shell = new RunningShell())
             {
                 shell.PageSends("{\"type\":\"save-as\",\"id\":\"7\",\"suggestedName\":\"报表.csv\"}");
-                Form dialog = null;
-                shell.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != shell.Form)) != null,
-                    "no save dialog showed");
+                Form dialog = shell.WaitForDialog();
                 shell.OnUi(() => { ((IButtonControl)dialog.AcceptButton).PerformClick(); return true; });
-                shell.WaitFor(() => shell.WebView.Controls[0].Text.Contains("dialog-result"), "no dialog-result was posted");
+                shell.WaitFor(() => shell.Page.Contains("dialog-result"), "no dialog-result was posted");
                 Match reply = Regex.Match(shell.Page, "\\{\"type\":\"dialog-result\",\"id\":\"7\",\"cancelled\":false,\"filePath\":\"([^\"]*)\"\\}");
                 Assert.True(reply.Success, shell.Page);
                 Assert.EndsWith("报表.csv", reply.Groups[1].Value);
+            }
+        }
+
+        [Fact]
+        public void SecondRequestWhileADialogIsOpenIsBusyAndCancelIsReported()
+        {
+            using (var shell = new RunningShell())
+            {
+                shell.PageSends("{\"type\":\"open-files\",\"id\":\"1\",\"multiple\":true}");
+                Form dialog = shell.WaitForDialog();
+                shell.PageSends("{\"type\":\"save-as\",\"id\":\"2\"}");
+                shell.WaitFor(() => shell.Page.Contains("\"id\":\"2\""), "the second request got no answer");
+                Assert.Contains("{\"type\":\"dialog-result\",\"id\":\"2\",\"cancelled\":true,\"busy\":true,\"error\":\"已有文件窗口打开\"}", shell.Page);
+                shell.OnUi(() => { ((IButtonControl)dialog.CancelButton).PerformClick(); return true; });
+                shell.WaitFor(() => shell.Page.Contains("\"id\":\"1\""), "the cancel was not reported");
+                Assert.Contains("{\"type\":\"dialog-result\",\"id\":\"1\",\"cancelled\":true}", shell.Page);
             }
         }
 
@@ -141,8 +157,33 @@ namespace BellaRa.Tests
             using (var shell = new RunningShell())
             {
                 shell.PageSends("open http://127.0.0.1:18631/api/health");
-                shell.WaitFor(() => shell.WebView.Controls[0].Text.Contains("无极魔方全球版"), "the address was not opened in place");
+                shell.WaitFor(() => shell.Page.Contains("无极魔方全球版"), "the address was not opened in place");
                 Assert.True(shell.OnUi(() => shell.WebView.Visible));
+            }
+        }
+
+        [Fact]
+        public void FailedNavigationShowsTheLoadFailure()
+        {
+            using (var shell = new RunningShell())
+            {
+                shell.PageSends("open http://127.0.0.1:18631/missing");
+                shell.WaitFor(() => shell.Private<Label>("_status").Text.StartsWith("界面加载失败"), "the failure was not shown");
+                Assert.True(shell.OnUi(() => shell.Private<Panel>("_wait").Visible && !shell.WebView.Visible));
+            }
+        }
+
+        [Fact]
+        public void SecondLaunchBringsTheWindowBack()
+        {
+            using (var shell = new RunningShell())
+            using (var listener = new SingleInstance())
+            {
+                listener.Start();
+                listener.SetActivate(shell.Form.ActivateFromSecondLaunch);
+                shell.OnUi(() => { shell.Form.Hide(); return true; });
+                Assert.True(SingleInstance.NotifyExistingInstance());
+                shell.WaitFor(() => shell.Form.Visible, "the window did not come back");
             }
         }
 
@@ -151,7 +192,7 @@ namespace BellaRa.Tests
         {
             using (var shell = new RunningShell())
             {
-                int pid = int.Parse(Regex.Match(File.ReadAllText(SessionFile), "\"pid\":(\\d+)").Groups[1].Value);
+                int pid = NodeServerManagerTests.SessionPid();
                 Process.GetProcessById(pid).Kill();
                 shell.WaitFor(() => shell.Private<Label>("_status").Text.StartsWith("本地服务已断开"), "the disconnect was not shown");
                 Assert.True(shell.OnUi(() => shell.Private<Panel>("_wait").Visible));

@@ -13,7 +13,7 @@ namespace BellaRa.Tests
 {
     public class NodeServerManagerTests
     {
-        private static string SessionFile(int port)
+        internal static string SessionFile(int port)
         {
             return Path.Combine(Path.GetTempPath(), "oblero_global_" + port + ".session");
         }
@@ -96,7 +96,7 @@ namespace BellaRa.Tests
             }
         }
 
-        private static int SessionPid()
+        internal static int SessionPid()
         {
             return int.Parse(Regex.Match(File.ReadAllText(SessionFile(18631)), "\"pid\":(\\d+)").Groups[1].Value);
         }
