@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -114,8 +113,7 @@ namespace BellaRa.Tests
             {
                 shell.PageSends("quit");
                 shell.WaitFor(() => shell.Closed, "quit did not close the window");
-                using (var client = new WebClient())
-                    Assert.Throws<WebException>(() => client.DownloadString("http://127.0.0.1:18631/api/health"));
+                Assert.False(NodeServerManagerTests.Answers(18631));
                 Assert.False(File.Exists(NodeServerManagerTests.SessionFile(18631)));
             }
         }

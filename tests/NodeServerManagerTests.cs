@@ -23,7 +23,7 @@ namespace BellaRa.Tests
             using (var client = new WebClient()) return client.DownloadString(url);
         }
 
-        private static bool Answers(int port)
+        internal static bool Answers(int port)
         {
             try { Get("http://127.0.0.1:" + port + "/api/health"); return true; }
             catch (WebException) { return false; }
