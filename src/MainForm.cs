@@ -214,7 +214,7 @@ namespace BellaRa {
                         // The installer gets at most 120 s, then the runtime is polled once a
                         // second for up to 120 more seconds, because the version can register
                         // after the setup process exits.
-                        await Task.Run(() => proc.WaitForExit(120000));
+                        await Task.Run(() => { using (proc) { proc.WaitForExit(120000); } });
                         for (int i = 0; i < 120; i++) {
                             await Task.Delay(1000);
                             string v = TryGetWebView2Version();
