@@ -55,9 +55,9 @@ namespace BellaRa
                         return;
                     }
                 }
-                catch (Exception en)
+                catch (Exception ex)
                 {
-                    ownStartError = en;
+                    ownStartError = ex;
                     // Kill any half-started child before trying the next port, so two engines
                     // never run at once.
                     DetachProcess(true);
