@@ -271,11 +271,8 @@ namespace BellaRa {
                     return;
                 }
                 if (ShellFileDialog.LooksLikeDialogRequest(msg)) {
-                    // The message is copied into a local so the deferred dialog call does not
-                    // depend on the event args after the handler returns.
-                    string captured = msg;
                     BeginInvoke(new Action(delegate {
-                        ShellFileDialog.Handle(_webView, this, captured);
+                        ShellFileDialog.Handle(_webView, this, msg);
                     }));
                 }
             };
