@@ -26,10 +26,9 @@ namespace BellaRa
                 if (!singleInstanceCreated)
                 {
                     BootLog.Write("second-instance");
-                    var notified = SingleInstance.NotifyExistingInstance();
                     // The message covers the case where the first copy holds the mutex but its
                     // activation listener is not yet reachable.
-                    if (!notified)
+                    if (!SingleInstance.NotifyExistingInstance())
                     {
                         MessageBox.Show("无极魔方全球版正在启动，请稍候再打开。", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
